@@ -122,7 +122,7 @@ namespace WDEngine
 		    catch (SQLiteException e)
 		    {
 		        sqlEx = e;
-		        if (SQLiteErrorCode.Constraint != sqlEx.ErrorCode)
+		        if (SQLiteErrorCode.Constraint != sqlEx.ResultCode)
 		        {
 		            EventLogger.Singleton.LogError("ChangeJournalDB::Add", sqlEx.ToString());
 		        }

@@ -148,6 +148,7 @@ namespace WDEngine
 		    }
 		}
 		protected abstract void ProcessChangeInfo(ChangeInfo info);
+		public abstract void Main();
 
 		protected virtual void AddWatcher(WatchDirectoryInfo info)
 		{
