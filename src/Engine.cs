@@ -185,19 +185,25 @@ namespace WDEngine
         {
             if (null != obj)
             {
-                _sqliteQueue.Enqueue(obj);
+                lock (_sqliteQueue)
+                {
+                    _sqliteQueue.Enqueue(obj);
+                }
                 QueuedTask.Set();
             }
         }
         protected virtual object DequeueSQLiteQueue()
         {
             object obj = null;
-            if (_sqliteQueue.Count > 0)
-                obj = _sqliteQueue.Dequeue();
-            else
+            lock (_sqliteQueue)
             {
-                _sqliteQueue.Clear();
-                QueuedTask.Reset();
+                if (_sqliteQueue.Count > 0)
+                    obj = _sqliteQueue.Dequeue();
+                else
+                {
+                    _sqliteQueue.Clear();
+                    QueuedTask.Reset();
+                }
             }
             return obj;
         }
@@ -327,13 +333,15 @@ namespace WDEngine
         {
             if (checkValue != waitEvent.WaitOne(0))
             {
-                WaitHandle[] stopAndEvent = new WaitHandle[] { _stop, waitEvent };
-                int idx = WaitHandle.WaitAny(stopAndEvent, timeout);
+                // A set event can't be waited on until it is reset: then wait on stop alone and look at the event every 10 ms
+                WaitHandle[] stopAndEvent = checkValue ? new WaitHandle[] { _stop, waitEvent } : new WaitHandle[] { _stop };
+                int start = Environment.TickCount;
+                int idx = WaitHandle.WaitAny(stopAndEvent, checkValue ? timeout : 10);
                 while (0 != idx)
                 {
-                    if (1 == idx && checkValue == waitEvent.WaitOne(0))
+                    if (checkValue == waitEvent.WaitOne(0))
                         return;
-                    if (WaitHandle.WaitTimeout == idx)
+                    if (WaitHandle.WaitTimeout == idx && (checkValue || (-1 != timeout && Environment.TickCount - start >= timeout)))
                     {
                         if (checkValue)
                             waitEvent.Set();
@@ -341,7 +349,7 @@ namespace WDEngine
                             waitEvent.Reset();
                         return;
                     }
-                    idx = WaitHandle.WaitAny(stopAndEvent, timeout);
+                    idx = WaitHandle.WaitAny(stopAndEvent, checkValue ? timeout : 10);
                 }
                 DoStop();
             }

@@ -313,7 +313,7 @@ namespace WDEngine
 		            catch (Exception e)
 		            {
 		                EventLogger.Singleton.LogError("ChangeJournalDB::GetPath", e.ToString());
-		                continue;
+		                break;
 		            }
 		            finally
 		            {

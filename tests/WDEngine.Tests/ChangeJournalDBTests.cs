@@ -1,3 +1,6 @@
+using System.Data.SQLite;
+using System.Threading;
+using WDIO;
 using Xunit;
 
 namespace WDEngine.Tests
@@ -24,6 +27,18 @@ namespace WDEngine.Tests
                 Assert.True(db.Delete(2));
                 Assert.Equal(@"file.txt\", db.GetPath(3));
                 Assert.Equal(2, db.Count());
+
+                // A row that can't be read ends the walk: it is not read again and again
+                using (SQLiteConnection other = new SQLiteConnection("Data Source=" + Path.Combine(SpecialFolderPath.AppDataPath(), "ChangeJournaltests.db3")))
+                {
+                    other.Open();
+                    new SQLiteCommand("INSERT INTO [USNQueue] ([FRN], [PFRN], [Name]) VALUES (9, 'none', 'file')", other).ExecuteNonQuery();
+                }
+                Thread unreadable = new Thread(() => db.GetPath(9)) { IsBackground = true };
+                unreadable.Start();
+                Assert.True(unreadable.Join(5000));
+                Assert.Contains("ChangeJournalDB::GetPath", Log.Text);
+                Assert.Equal(3, db.Count());
 
                 db.Empty();
                 Assert.Equal(0, db.Count());

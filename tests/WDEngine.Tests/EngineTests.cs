@@ -8,7 +8,10 @@ namespace WDEngine.Tests
     public class EngineTests
     {
         // A Controller of its own, so that each test has fresh queues and events
-        private class QueueController : Controller { }
+        private class QueueController : Controller
+        {
+            public void WaitUntilReset(ManualResetEvent waitEvent, int timeout) { WaitUntil(waitEvent, false, timeout); }
+        }
 
         private static ChangeInfo Change(string file)
         {
@@ -35,6 +38,13 @@ namespace WDEngine.Tests
             Assert.True(Log.WaitFor("modified /engine/now" + id));
             Assert.True(SpinWait.SpinUntil(() => !controller.WorkNow.WaitOne(0), 5000));
             Assert.DoesNotContain("dropped" + id, Log.Text);
+
+            // A set event waited on until it is reset: reset at the timeout
+            ManualResetEvent set = new ManualResetEvent(true);
+            Thread waiter = new Thread(() => controller.WaitUntilReset(set, 100)) { IsBackground = true };
+            waiter.Start();
+            Assert.True(waiter.Join(5000));
+            Assert.False(set.WaitOne(0));
 
             controller.Stop.Set();
             Assert.True(thread.Join(5000));
