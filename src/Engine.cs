@@ -38,13 +38,13 @@ namespace WDEngine
         #endregion
 
         #region Constructors
-        public Engine([MarshalAs(UnmanagedType.I1)] bool useSQLiteQueue)
+        public Engine(bool useSQLiteQueue)
         {
             _owner = null;
             _sqliteQueue = null;
-            if (-1 != WaitTimeout)
+            if (Timeout.Infinite != WaitTimeout)
             {
-                _timer = new Timer((System.Threading.TimerCallback)OnTick);
+                _timer = new Timer(OnTick);
             }
             SetQueues(useSQLiteQueue);
         }
@@ -57,7 +57,7 @@ namespace WDEngine
         }
         public virtual int WaitTimeout
         {
-            get { return -1; }
+            get { return Timeout.Infinite; }
         }
         public virtual int VerifyTimeout
         {
@@ -283,7 +283,7 @@ namespace WDEngine
         }
         protected enum TaskType { Init, Queue, WorkNow, Timer, Verify, ClearAll };
         protected enum QueueType { QueuedTask, Verify };
-        protected virtual void SetQueues([MarshalAs(UnmanagedType.I1)] bool useSQLiteQueue)
+        protected virtual void SetQueues(bool useSQLiteQueue)
         {
             _engineQueue = new List<object>(); // empty queue
             _verifyQueue = new Queue<object>(); // empty queue
@@ -329,7 +329,7 @@ namespace WDEngine
                 WDIO.EventLogger.Singleton.LogError("Engine::PerformTask", exc.ToString());
             }
         }
-        protected virtual void WaitUntil(System.Threading.ManualResetEvent waitEvent, [MarshalAs(UnmanagedType.I1)] bool checkValue, int timeout)
+        protected virtual void WaitUntil(System.Threading.ManualResetEvent waitEvent, bool checkValue, int timeout)
         {
             if (checkValue != waitEvent.WaitOne(0))
             {
@@ -341,7 +341,7 @@ namespace WDEngine
                 {
                     if (checkValue == waitEvent.WaitOne(0))
                         return;
-                    if (WaitHandle.WaitTimeout == idx && (checkValue || (-1 != timeout && Environment.TickCount - start >= timeout)))
+                    if (WaitHandle.WaitTimeout == idx && (checkValue || (Timeout.Infinite != timeout && Environment.TickCount - start >= timeout)))
                     {
                         if (checkValue)
                             waitEvent.Set();
