@@ -46,18 +46,15 @@ namespace WDEngine
 		                Type type = obj.GetType();
 		                if (typeof(WatchDirectoryInfo) == type)
 		                {
-		                    WatchDirectoryInfo info = obj as WatchDirectoryInfo;
-		                    ProcessFileWatch(info);
+		                    ProcessFileWatch(obj as WatchDirectoryInfo);
 		                }
 		                else if (typeof(WatchVolumeInfo) == type)
 		                {
-		                    WatchVolumeInfo info = obj as WatchVolumeInfo;
-		                    ProcessChangeJournal(info);
+		                    ProcessChangeJournal(obj as WatchVolumeInfo);
 		                }
 		                else if (typeof(ChangeInfo) == type)
 		                {
-		                    ChangeInfo info = obj as ChangeInfo;
-		                    ProcessChangeInfo(info);
+		                    ProcessChangeInfo(obj as ChangeInfo);
 		                }
 		            }
 		        }
@@ -90,8 +87,7 @@ namespace WDEngine
 		    {
 		        try
 		        {
-		            List<String> journalList = _journalList;
-		            if (null != journalList && 0 < journalList.Count)
+		            if (null != _journalList && 0 < _journalList.Count)
 		            {
 		                ChangeJournal.StopMonitoringAll();
 		                EventLogger.Singleton.LogInformation("FileWatch::DoStop",
@@ -111,11 +107,7 @@ namespace WDEngine
 		{
 		    filePath = VolumeInfo.PathAsVolume(filePath);
 
-		    string file, path;
-		    path = Path.GetDirectoryName(filePath);
-		    file = Path.GetFileName(filePath);
-
-		    return GetItem(path, file, op);
+		    return GetItem(Path.GetDirectoryName(filePath), Path.GetFileName(filePath), op);
 
 		}
 		protected abstract object GetItem(string path, string file, ItemOp op);
@@ -178,7 +170,7 @@ namespace WDEngine
 
 		        fsw.NotifyFilter = info.filters;
 		        fsw.IncludeSubdirectories = info.includeSubDirectories;
-		        fsw.InternalBufferSize = 65536;
+		        fsw.InternalBufferSize = (int)BufferSize;
 
 		        fsw.Changed += OnChanged;
 		        fsw.Created += OnCreated;
@@ -263,13 +255,9 @@ namespace WDEngine
 		{
 		    try
 		    {
-		        string old, full;
-		        old = e.OldFullPath;
-		        full = e.FullPath;
-
 		        // Delete old, then add new
-		        ProcessWatchItem(GetItem(old, ItemOp.deleted));
-		        ProcessWatchItem(GetItem(full, ItemOp.added));
+		        ProcessWatchItem(GetItem(e.OldFullPath, ItemOp.deleted));
+		        ProcessWatchItem(GetItem(e.FullPath, ItemOp.added));
 		    }
 		    catch (Exception ex)
 		    {
