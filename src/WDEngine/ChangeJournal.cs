@@ -1,6 +1,5 @@
 using System;
 using System.Data.SQLite;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using WDIO;
@@ -57,8 +56,6 @@ namespace WDEngine
 		// Database methods
 		public bool Add(USNInfo[] items)
 		{
-		    SQLiteException sqlEx = null;
-		    Exception ex = null;
 		    bool ret = false;
 
 		    try
@@ -70,26 +67,22 @@ namespace WDEngine
 		        {
 		            if (null == _addCommand)
 		            {
-		                SQLiteParameter parameter;
 		                _addCommand = _connection.CreateCommand();
 
-		                parameter = _addCommand.CreateParameter();
-		                _addFRNParameter = parameter;
-		                parameter.DbType = System.Data.DbType.Int64;
+		                _addFRNParameter = _addCommand.CreateParameter();
+		                _addFRNParameter.DbType = System.Data.DbType.Int64;
 		                _addFRNParameter.Direction = System.Data.ParameterDirection.Input;
 		                _addFRNParameter.ParameterName = "@FRN";
-		                _addFRNParameter.Size = Marshal.SizeOf(typeof(long));
+		                _addFRNParameter.Size = sizeof(long);
 
-		                parameter = _addCommand.CreateParameter();
-		                _addPFRNParameter = parameter;
-		                parameter.DbType = System.Data.DbType.Int64;
+		                _addPFRNParameter = _addCommand.CreateParameter();
+		                _addPFRNParameter.DbType = System.Data.DbType.Int64;
 		                _addPFRNParameter.Direction = System.Data.ParameterDirection.Input;
 		                _addPFRNParameter.ParameterName = "@PFRN";
-		                _addPFRNParameter.Size = Marshal.SizeOf(typeof(long));
+		                _addPFRNParameter.Size = sizeof(long);
 
-		                parameter = _addCommand.CreateParameter();
-		                _addNameParameter = parameter;
-		                parameter.DbType = System.Data.DbType.String;
+		                _addNameParameter = _addCommand.CreateParameter();
+		                _addNameParameter.DbType = System.Data.DbType.String;
 		                _addNameParameter.Direction = System.Data.ParameterDirection.Input;
 		                _addNameParameter.ParameterName = "@Name";
 		                _addNameParameter.Size = 255;
@@ -105,32 +98,21 @@ namespace WDEngine
 
 		            _addFRNParameter.Value = item.frn;
 		            _addPFRNParameter.Value = item.pfrn;
-		            String name;
-		            if (String.IsNullOrEmpty(item.name))
-		            {
-		                name = String.Empty;
-		            }
-		            else
-		            {
-		                name = item.name;
-		            }
-		            _addNameParameter.Value = name;
+		            _addNameParameter.Value = String.IsNullOrEmpty(item.name) ? String.Empty : item.name;
 		            _addCommand.ExecuteNonQuery();
 		        }
 		        ret = true;
 		    }
 		    catch (SQLiteException e)
 		    {
-		        sqlEx = e;
-		        if (SQLiteErrorCode.Constraint != sqlEx.ResultCode)
+		        if (SQLiteErrorCode.Constraint != e.ResultCode)
 		        {
-		            EventLogger.Singleton.LogError("ChangeJournalDB::Add", sqlEx.ToString());
+		            EventLogger.Singleton.LogError("ChangeJournalDB::Add", e.ToString());
 		        }
 		    }
 		    catch (Exception exc)
 		    {
-		        ex = exc;
-		        EventLogger.Singleton.LogError("ChangeJournalDB::Add", ex.ToString());
+		        EventLogger.Singleton.LogError("ChangeJournalDB::Add", exc.ToString());
 		    }
 		    finally
 		    {
@@ -145,7 +127,6 @@ namespace WDEngine
 
 		public bool Change(USNInfo item)
 		{
-		    Exception ex = null;
 		    bool ret = false;
 
 		    try
@@ -155,26 +136,22 @@ namespace WDEngine
 
 		        if (null == _updateCommand)
 		        {
-		            SQLiteParameter parameter;
 		            _updateCommand = _connection.CreateCommand();
-		            parameter = _updateCommand.CreateParameter();
 
-		            _updateFRNParameter = parameter;
-		            parameter.DbType = System.Data.DbType.Int64;
+		            _updateFRNParameter = _updateCommand.CreateParameter();
+		            _updateFRNParameter.DbType = System.Data.DbType.Int64;
 		            _updateFRNParameter.Direction = System.Data.ParameterDirection.Input;
 		            _updateFRNParameter.ParameterName = "@FRN";
-		            _updateFRNParameter.Size = Marshal.SizeOf(typeof(long));
+		            _updateFRNParameter.Size = sizeof(long);
 
-		            parameter = _updateCommand.CreateParameter();
-		            _updatePFRNParameter = parameter;
-		            parameter.DbType = System.Data.DbType.Int64;
+		            _updatePFRNParameter = _updateCommand.CreateParameter();
+		            _updatePFRNParameter.DbType = System.Data.DbType.Int64;
 		            _updatePFRNParameter.Direction = System.Data.ParameterDirection.Input;
 		            _updatePFRNParameter.ParameterName = "@PFRN";
-		            _updatePFRNParameter.Size = Marshal.SizeOf(typeof(long));
+		            _updatePFRNParameter.Size = sizeof(long);
 
-		            parameter = _updateCommand.CreateParameter();
-		            _updateNameParameter = parameter;
-		            parameter.DbType = System.Data.DbType.String;
+		            _updateNameParameter = _updateCommand.CreateParameter();
+		            _updateNameParameter.DbType = System.Data.DbType.String;
 		            _updateNameParameter.Direction = System.Data.ParameterDirection.Input;
 		            _updateNameParameter.ParameterName = "@Name";
 		            _updateNameParameter.Size = 255;
@@ -190,23 +167,13 @@ namespace WDEngine
 
 		        _updateFRNParameter.Value = item.frn;
 		        _updatePFRNParameter.Value = item.pfrn;
-		        String name;
-		        if (String.IsNullOrEmpty(item.name))
-		        {
-		            name = String.Empty;
-		        }
-		        else
-		        {
-		            name = item.name;
-		        }
-		        _updateNameParameter.Value = name;
+		        _updateNameParameter.Value = String.IsNullOrEmpty(item.name) ? String.Empty : item.name;
 		        _updateCommand.ExecuteNonQuery();
 		        ret = true;
 		    }
 		    catch (Exception exc)
 		    {
-		        ex = exc;
-		        EventLogger.Singleton.LogError("ChangeJournalDB::Change", ex.ToString());
+		        EventLogger.Singleton.LogError("ChangeJournalDB::Change", exc.ToString());
 		    }
 		    finally
 		    {
@@ -215,7 +182,7 @@ namespace WDEngine
 		    return ret;
 		}
 
-		public bool Delete(Int64 Index)
+		public bool Delete(Int64 frn)
 		{
 		    bool ret = false;
 		    try
@@ -225,15 +192,13 @@ namespace WDEngine
 
 		        if (null == _deleteCommand)
 		        {
-		            SQLiteParameter parameter;
 		            _deleteCommand = _connection.CreateCommand();
 
-		            parameter = _deleteCommand.CreateParameter();
-		            _deleteFRNParameter = parameter;
-		            parameter.DbType = System.Data.DbType.Int64;
+		            _deleteFRNParameter = _deleteCommand.CreateParameter();
+		            _deleteFRNParameter.DbType = System.Data.DbType.Int64;
 		            _deleteFRNParameter.Direction = System.Data.ParameterDirection.Input;
 		            _deleteFRNParameter.ParameterName = "@FRN";
-		            _deleteFRNParameter.Size = Marshal.SizeOf(typeof(long));
+		            _deleteFRNParameter.Size = sizeof(long);
 
 		            _deleteCommand.Parameters.Add(_deleteFRNParameter);
 
@@ -241,7 +206,7 @@ namespace WDEngine
 		            _deleteCommand.Prepare();
 		        }
 
-		        _deleteFRNParameter.Value = Index;
+		        _deleteFRNParameter.Value = frn;
 		        _deleteCommand.ExecuteNonQuery();
 		        ret = true;
 		    }
@@ -256,7 +221,7 @@ namespace WDEngine
 		    return ret;
 		}
 
-		public String GetPath(Int64 Index)
+		public String GetPath(Int64 frn)
 		{
 		    SQLiteDataReader reader = null;
 		    StringBuilder path = new StringBuilder();
@@ -268,15 +233,13 @@ namespace WDEngine
 
 		        if (null == _getPathCommand)
 		        {
-		            SQLiteParameter parameter;
 		            _getPathCommand = _connection.CreateCommand();
 
-		            parameter = _getPathCommand.CreateParameter();
-		            _getPathFRNParameter = parameter;
-		            parameter.DbType = System.Data.DbType.Int64;
+		            _getPathFRNParameter = _getPathCommand.CreateParameter();
+		            _getPathFRNParameter.DbType = System.Data.DbType.Int64;
 		            _getPathFRNParameter.Direction = System.Data.ParameterDirection.Input;
 		            _getPathFRNParameter.ParameterName = "@FRN";
-		            _getPathFRNParameter.Size = Marshal.SizeOf(typeof(long));
+		            _getPathFRNParameter.Size = sizeof(long);
 
 		            _getPathCommand.Parameters.Add(_getPathFRNParameter);
 
@@ -289,7 +252,7 @@ namespace WDEngine
 		        Int64 queryresult = 0;
 		        while (-1 != queryresult)
 		        {
-		            _getPathFRNParameter.Value = Index;
+		            _getPathFRNParameter.Value = frn;
 		            reader = null;
 
 		            try
@@ -298,7 +261,7 @@ namespace WDEngine
 		                if (reader.Read())
 		                {
 		                    queryresult = reader.GetInt64(0);
-		                    Index = reader.GetInt64(1);
+		                    frn = reader.GetInt64(1);
 		                    if (path.Length > 0)
 		                    {
 		                        path.Insert(0, @"\");
@@ -320,9 +283,6 @@ namespace WDEngine
 		                if (null != reader)
 		                {
 		                    reader.Close();
-		                }
-		                if (null != reader)
-		                {
 		                    reader.Dispose();
 		                }
 		                reader = null;
