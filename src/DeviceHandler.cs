@@ -47,54 +47,46 @@ namespace WDEngine
         {
             add
             {
-                _OnDeviceArrival =
-                    System.Delegate.Combine(_OnDeviceArrival, value) as DeviceArrivalNotification;
+                _OnDeviceArrival += value;
             }
             remove
             {
-                _OnDeviceArrival =
-                    System.Delegate.Remove(_OnDeviceArrival, value) as DeviceArrivalNotification;
+                _OnDeviceArrival -= value;
             }
         }
         public event DeviceRemoveCompleteNotification DeviceRemoveCompleteEvent
         {
             add
             {
-                _OnDeviceRemoveComplete =
-                    System.Delegate.Combine(_OnDeviceRemoveComplete, value) as DeviceRemoveCompleteNotification;
+                _OnDeviceRemoveComplete += value;
             }
             remove
             {
-                _OnDeviceRemoveComplete =
-                    System.Delegate.Remove(_OnDeviceRemoveComplete, value) as DeviceRemoveCompleteNotification;
+                _OnDeviceRemoveComplete -= value;
             }
         }
         public event DeviceDiscoveryNotification DeviceDiscoveryEvent
         {
             add
             {
-                _OnDeviceDiscovered =
-                    System.Delegate.Combine(_OnDeviceDiscovered, value) as DeviceDiscoveryNotification;
+                _OnDeviceDiscovered += value;
 
             }
             remove
             {
-                _OnDeviceDiscovered =
-                    System.Delegate.Remove(_OnDeviceDiscovered, value) as DeviceDiscoveryNotification;
+                _OnDeviceDiscovered -= value;
             }
         }
         public event DeviceUpdateNotification DeviceUpdateEvent
         {
             add
             {
-                _OnDeviceUpdated =
-                    System.Delegate.Combine(_OnDeviceUpdated, value) as DeviceUpdateNotification;
+                _OnDeviceUpdated += value;
 
             }
             remove
             {
-                _OnDeviceUpdated =
-                    System.Delegate.Remove(_OnDeviceUpdated, value) as DeviceUpdateNotification;
+                _OnDeviceUpdated -= value;
             }
         }
         #endregion Events
